@@ -83,7 +83,7 @@ internal sealed class ConectaForm : Form {
         qrTimer.Tick += (sender, e) => { if (pairingQr.Image != null && DateTime.UtcNow >= qrExpires) { pairingQr.Image.Dispose(); pairingQr.Image = null; code.Text = "QR expirado"; } };
         qrTimer.Start();
         tray = new NotifyIcon { Icon = Icon, Text = "NFS-e Conecta", Visible = true };
-        ContextMenuStrip menu = new ContextMenuStrip(); menu.Items.Add("Abrir", null, (sender, e) => ShowWindow()); menu.Items.Add("Sair", null, (sender, e) => { exit = true; Application.Exit(); });
+        ContextMenuStrip menu = new ContextMenuStrip(); menu.Items.Add("Abrir", null, (sender, e) => ShowWindow()); menu.Items.Add("Sair", null, (sender, e) => { exit = true; Close(); });
         tray.ContextMenuStrip = menu; tray.DoubleClick += (sender, e) => ShowWindow();
         // Closing the window only hides it. The process ends only through "Sair", which sets exit
         // first.
@@ -108,7 +108,7 @@ internal sealed class ConectaForm : Form {
     /// The response body is parsed before the status check, so a non-JSON error body throws from
     /// Parse. Redirects count as failures because the handler doesn't follow them.
     /// </summary>
-    private async Task<Dictionary<string, object>> Api(string path, object data, bool authenticated) { using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, "https://service.example" + path)) { if (authenticated) message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Str(config, "pcToken")); message.Content = new StringContent(Json(data), Encoding.UTF8, "application/json"); using (HttpResponseMessage response = await http.SendAsync(message)) { Dictionary<string, object> parsed = Parse(await response.Content.ReadAsStringAsync()); if (!response.IsSuccessStatusCode) throw new Exception("Serviço indisponível."); return parsed; } } }
+    private async Task<Dictionary<string, object>> Api(string path, object data, bool authenticated) { using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Post, Program.Service + path)) { if (authenticated) message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Str(config, "pcToken")); message.Content = new StringContent(Json(data), Encoding.UTF8, "application/json"); using (HttpResponseMessage response = await http.SendAsync(message)) { Dictionary<string, object> parsed = Parse(await response.Content.ReadAsStringAsync()); if (!response.IsSuccessStatusCode) throw new Exception("Serviço indisponível."); return parsed; } } }
     private async Task Initialize() { try {
         string file = Path.Combine(Program.Folder, "settings.bin"); if (File.Exists(file)) config = Parse(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser)));
         // Without a pcToken, the whole register response becomes the config. A new bridge key is
@@ -128,7 +128,7 @@ internal sealed class ConectaForm : Form {
     private void RunBackground(Func<Task> action) { Task.Run(action).ContinueWith(task => { SetStatus("A conexão em segundo plano foi interrompida. Feche pelo ícone e abra novamente."); }, TaskContinuationOptions.OnlyOnFaulted); }
     private async Task Pair() { pair.Enabled = false; try { Dictionary<string, object> data = await Api("/api/pc/pair", new { }, true); ShowPairCode(Str(data, "pairCode")); SetStatus("Leia o QR com a câmera do celular em até 5 minutos. Gerar outro QR desconecta o pareamento anterior."); } finally { pair.Enabled = true; } }
     private void ShowPairCode(string value) { code.Text = value;
-        using (QRCodeGenerator generator = new QRCodeGenerator()) using (QRCodeData data = generator.CreateQrCode("https://service.example/app#pair=" + value, QRCodeGenerator.ECCLevel.M)) {
+        using (QRCodeGenerator generator = new QRCodeGenerator()) using (QRCodeData data = generator.CreateQrCode(Program.Service + "/app#pair=" + value, QRCodeGenerator.ECCLevel.M)) {
             // Integer division gives whole pixels per module. For example, a 25-module code gives
             // 212 / 25 = 8, which makes a 200×200 bitmap centered in the 212-pixel box.
             int module = 212 / data.ModuleMatrix.Count;
@@ -228,13 +228,13 @@ internal sealed class ConectaForm : Form {
             // Update checks are skipped while a job is active. The updating flag is set under the
             // same lock that reads job.
             lock (gate) { if (job != null) { if (manual) SetStatus("Conclua a solicitação atual antes de verificar atualizações."); return; } updating = true; }
-            Dictionary<string, object> manifest = Parse(await http.GetStringAsync("https://service.example/updates.json"));
+            Dictionary<string, object> manifest = Parse(await http.GetStringAsync(Program.Service + "/updates.json"));
             Dictionary<string, object> pc = (Dictionary<string, object>)manifest["pc"]; if (pc.ContainsKey("available") && !Convert.ToBoolean(pc["available"])) { if (manual) SetStatus("A versão Windows está em revisão."); return; }
             string latest = Str(pc, "version");
             // An invalid or missing version string throws here, and the catch below handles it.
             if (new Version(latest) <= new Version("1.1.0")) { if (manual) SetStatus("Você está usando a versão mais recente."); return; }
             SetStatus("Versão " + latest + " disponível na central de downloads.");
-            if (manual) { if (MessageBox.Show(this, "A versão " + latest + " está disponível. Abrir a central de downloads?", "Atualização disponível", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) Process.Start(new ProcessStartInfo("https://service.example/#downloads") { UseShellExecute = true }); }
+            if (manual) { if (MessageBox.Show(this, "A versão " + latest + " está disponível. Abrir a central de downloads?", "Atualização disponível", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes) Process.Start(new ProcessStartInfo(Program.Service + "/#downloads") { UseShellExecute = true }); }
             else if (announcedVersion != latest && IsHandleCreated && !IsDisposed) { announcedVersion = latest; BeginInvoke(new Action(() => tray.ShowBalloonTip(5000, "NFS-e Conecta", "Nova versão disponível. Abra o programa e clique em Verificar atualizações.", ToolTipIcon.Info))); }
         } catch { if (manual) SetStatus("Não foi possível verificar a atualização. Tente novamente mais tarde."); } finally { updating = false; executionGate.Release(); }
     }
