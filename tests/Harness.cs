@@ -19,6 +19,7 @@ using Xunit;
 // Each test runs the program as Program.Main joins it, on a UI thread of its own, against the service stand-in,
 // with LocalApplicationData ($XDG_DATA_HOME) in a new temporary folder. The bridge port is fixed, so one at a time.
 public abstract class Harness : IDisposable {
+    protected const string Portal = "--new-tab https://www.nfse.gov.br/EmissorNacional/DPS/Pessoas#nfse-connect=";
     protected static readonly string Manifest = Path.GetTempFileName(), Service = StartService();
     protected readonly string Data = Path.Combine(Path.GetTempPath(), "conecta-" + Guid.NewGuid().ToString("N"));
     // Mono's WindowsFormsSynchronizationContext posts to the first UI thread for good, so every start runs on this one.
