@@ -16,7 +16,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Each test runs the program as Program.Main joins it, on a UI thread of its own, against the service stand-in,
+// Each test runs the program as Program.Main joins it, on the one UI thread below, against the service stand-in,
 // with LocalApplicationData ($XDG_DATA_HOME) in a new temporary folder. The bridge port is fixed, so one at a time.
 public abstract class Harness : IDisposable {
     protected const string Portal = "--new-tab https://www.nfse.gov.br/EmissorNacional/DPS/Pessoas#nfse-connect=";
@@ -28,7 +28,7 @@ public abstract class Harness : IDisposable {
     protected Form form;
     private ManualResetEventSlim ended;
 
-    private static string StartService() { int port = FreePort(); File.WriteAllText(Manifest, "{\"pc\": {\"version\": \"1.1.0\"}}"); new Thread(() => ServiceStub.Main(new[] { port.ToString(), Manifest })) { IsBackground = true }.Start(); Thread.Sleep(500); return "http://127.0.0.1:" + port; }
+    private static string StartService() { int port = FreePort(); string[] args = { port.ToString(), Manifest }; File.WriteAllText(Manifest, "{\"pc\": {\"version\": \"1.1.0\"}}"); new Thread(() => ServiceStub.Main(args)) { IsBackground = true }.Start(); Until(() => { using (new TcpClient("127.0.0.1", port)) return true; }, "the service"); return "http://127.0.0.1:" + port; }
     private static BlockingCollection<Action> StartUi() { BlockingCollection<Action> work = new BlockingCollection<Action>(); Thread thread = new Thread(() => { foreach (Action action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true }; thread.SetApartmentState(ApartmentState.STA); thread.Start(); return work; }
     protected static string Dead() { return "http://127.0.0.1:" + FreePort(); }
     private static int FreePort() { TcpListener probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); return port; }

@@ -21,6 +21,7 @@ public sealed class StartTests : Harness {
         Assert.Matches("^[a-f0-9]{64}$", Key);
         Assert.DoesNotContain(token, Encoding.UTF8.GetString(File.ReadAllBytes(SettingsFile)));
         Assert.NotNull(On(() => Field<PictureBox>("pairingQr").Image));
+        Assert.InRange(Field<DateTime>("qrExpires") - DateTime.UtcNow, TimeSpan.FromMinutes(4.9), TimeSpan.FromMinutes(5));
         SetField("qrExpires", DateTime.UtcNow);
         Until(() => Code == "QR expirado", "the QR to expire");
         Assert.Null(On(() => Field<PictureBox>("pairingQr").Image));

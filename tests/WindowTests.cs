@@ -7,7 +7,8 @@ using Microsoft.Win32;
 using Xunit;
 
 public sealed class WindowTests : Harness {
-    private static object RunValue() { using (RegistryKey run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")) return run == null ? null : run.GetValue("NFSeConecta"); }
+    private static RegistryKey Run() { return Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"); }
+    private static object RunValue() { using (RegistryKey run = Run()) return run.GetValue("NFSeConecta"); }
     private void Check(string expected) { Click("Verificar atualizações"); Until(() => Status == expected, expected); }
 
     [Fact] public void UpdateCheckTellsNewestUnderReviewFailureOrThatAJobRuns() {
@@ -25,6 +26,7 @@ public sealed class WindowTests : Harness {
     }
 
     [Fact] public void StartWithWindowsWritesTheRunValueAndTheBoxShowsIt() {
+        using (RegistryKey run = Run()) run.DeleteValue("NFSeConecta", false);
         Start();
         Do(() => Field<CheckBox>("startup").Checked = true);
         Assert.Equal("\"" + Application.ExecutablePath + "\" --background", RunValue());
