@@ -85,9 +85,9 @@ internal sealed class ConectaForm : Form {
         tray = new NotifyIcon { Icon = Icon, Text = "NFS-e Conecta", Visible = true };
         ContextMenuStrip menu = new ContextMenuStrip(); menu.Items.Add("Abrir", null, (sender, e) => ShowWindow()); menu.Items.Add("Sair", null, (sender, e) => { exit = true; Close(); });
         tray.ContextMenuStrip = menu; tray.DoubleClick += (sender, e) => ShowWindow();
-        // Closing the window only hides it. The process ends only through "Sair", which sets exit
-        // first.
-        FormClosing += (sender, e) => { if (!exit) { e.Cancel = true; Hide(); } };
+        // Closing the window by the user only hides it. The process ends through "Sair", which sets
+        // exit first, or when Windows ends the session.
+        FormClosing += (sender, e) => { if (!exit && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
         // Initialize runs after the window is first shown, so SetStatus has a handle to marshal
         // to.
         Shown += async (sender, e) => { if (background) Hide(); await Initialize(); };
@@ -117,8 +117,8 @@ internal sealed class ConectaForm : Form {
         // This covers a saved config that has a token but no bridge key.
         if (!config.ContainsKey("bridgeKey")) { config["bridgeKey"] = RandomKey(); Save(); } lastId = Str(config, "lastJob");
         // A saved lastJob means the previous process may have stopped mid-fill. It is reported as
-        // an error, and a failure to report is ignored so startup continues.
-        if (lastId != "") { try { await Api("/api/pc/progress", new { id = lastId, state = "error", text = "O programa do PC foi reiniciado. Confira o portal antes de enviar novamente." }, true); } catch {} }
+        // an error and then cleared; a failure to report is ignored so startup continues.
+        if (lastId != "") { try { await Api("/api/pc/progress", new { id = lastId, state = "error", text = "O programa do PC foi reiniciado. Confira o portal antes de enviar novamente." }, true); config.Remove("lastJob"); Save(); } catch {} }
         listener = new TcpListener(IPAddress.Loopback, 17846); listener.Start(); RunBackground(() => { AcceptLoop(); return Task.FromResult(0); }); SetStatus("Conectado. Pareie o Android e mantenha a extensão instalada no Chrome.");
         RunBackground(PollLoop);
     } catch { SetStatus("Não foi possível conectar. Confira a internet e abra novamente. Se houver outra conexão local na porta 17846, feche-a."); } }
@@ -174,8 +174,8 @@ internal sealed class ConectaForm : Form {
                 string state, text, idCurrent; lock (gate) { if (job != null && (DateTime.UtcNow - jobStarted).TotalMinutes > 9) { pendingState = "error"; pendingText = "O preenchimento não terminou no prazo. Confira o portal antes de enviar outra solicitação."; } state = pendingState; text = pendingText; idCurrent = job == null ? "" : Str(job, "id"); }
                 // The pending values are cleared only if nothing replaced them during the await.
                 // Otherwise newer progress from the extension would be lost. A "review" or "error"
-                // state ends the job.
-                if (state != "" && idCurrent != "") { await Api("/api/pc/progress", new { id = idCurrent, state, text }, true); lock (gate) { if (pendingState == state && pendingText == text) { pendingState = pendingText = ""; if (state == "review" || state == "error") job = null; } } SetStatus(text); }
+                // state ends the job and clears the saved lastJob.
+                if (state != "" && idCurrent != "") { await Api("/api/pc/progress", new { id = idCurrent, state, text }, true); lock (gate) { if (pendingState == state && pendingText == text) { pendingState = pendingText = ""; if (state == "review" || state == "error") { job = null; config.Remove("lastJob"); Save(); } } } SetStatus(text); }
                 if (DateTime.UtcNow >= nextUpdate) { await CheckUpdates(false); nextUpdate = DateTime.UtcNow.AddHours(1); }
             } catch { SetStatus("Reconectando ao serviço. Os dados da solicitação atual continuam preservados."); }
             await Task.Delay(3000);

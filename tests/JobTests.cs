@@ -30,6 +30,7 @@ public sealed class JobTests : Harness {
         Assert.Equal("running", Job(id).State);
         Bridge("POST", "/progress", key, Progress(id, "review-ready", "Confira e emita"));
         Until(() => Job(id).State == "review" && Job(id).Text == "Confira e emita", "the review");
+        Until(() => LastJob(Settings()) == "", "the finished job to leave the settings");
         string next = Phone(Code);
         Until(() => Bridge("GET", "/job", key).Item2.Contains(next), "the next job once the first has ended");
         Bridge("POST", "/progress", key, Progress(next, "error", "Falhou"));

@@ -35,6 +35,7 @@ public sealed class StartTests : Harness {
         Start();
         Assert.Equal("Já configurado", Code);
         Until(() => Job(id).State == "error", "the saved job to be reported");
+        Until(() => LastJob(Settings()) == "", "the reported job to leave the settings");
     }
 
     [Fact] public void NewQrCodeReplacesThePairingAndItsFailureIsShown() {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -44,6 +45,9 @@ public sealed class WindowTests : Harness {
         Assert.Equal(401, Bridge("GET", "/job", null).Item1);
         Do(() => Tray("Abrir"));
         Assert.True(Visible);
+        FormClosingEventArgs shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        Do(() => typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { shutdown }));
+        Assert.False(shutdown.Cancel);
         Quit();
         TcpListener port = new TcpListener(IPAddress.Loopback, 17846); port.Start(); port.Stop();
     }
