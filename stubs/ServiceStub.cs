@@ -1,7 +1,7 @@
 // Stand-in for the NFS-e Conecta web service (https://service.example), which can't be had here. It keeps
 // everything in memory: it registers PCs, pairs each with a phone through a pair code, queues the phone's jobs
 // for the PC whose current code they carry, hands them out on poll and records their progress. It also serves
-// the update manifest from updates.json (or the file named after the port). Usage: ServiceStub.exe PORT [FILE]
+// the update manifest from updates.json beside it, or from FILE when one is given. Usage: ServiceStub.exe PORT [FILE]
 using System;
 using System.Collections.Generic;
 using System.IO;
