@@ -197,8 +197,8 @@ internal sealed class ConectaForm : Form {
             // The XOR of the lengths starts the comparison nonzero whenever the lengths differ.
             // Every character up to the shorter length is still compared, so the loop's duration
             // doesn't depend on where the first mismatch is.
-            string auth = headers.ContainsKey("Authorization") ? headers["Authorization"] : "", expected = "Bearer " + Str(config, "bridgeKey"); int same = (auth.Length ^ expected.Length); for (int i = 0; i < Math.Min(auth.Length, expected.Length); i++) same |= auth[i] ^ expected[i];
-            if (same != 0) { Respond(stream, 401, new { error = "Não autorizado" }); return; }
+            string auth = headers.ContainsKey("Authorization") ? headers["Authorization"] : "", expected = "Bearer " + Str(config, "bridgeKey"); int difference = auth.Length ^ expected.Length; for (int i = 0; i < Math.Min(auth.Length, expected.Length); i++) difference |= auth[i] ^ expected[i];
+            if (difference != 0) { Respond(stream, 401, new { error = "Não autorizado" }); return; }
             // A missing or unparsable Content-Length leaves length at 0, so the body is treated as
             // empty. Bodies over 16384 bytes are refused before any buffer is allocated.
             int length = 0; if (headers.ContainsKey("Content-Length")) int.TryParse(headers["Content-Length"], out length); if (length < 0 || length > 16384) { Respond(stream, 413, new { error = "Dados grandes" }); return; }
